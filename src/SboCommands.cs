@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using Fensanix.Foundation.Data.Sbo.DataObjects;
 using Fensanix.Foundation.Data.Sbo;
+using Fensanix.Sbo.Logex.Data.DataObjects;
 
 namespace Fensanix.Sbo.Logex.Fenrobex
 {
@@ -507,6 +508,105 @@ namespace Fensanix.Sbo.Logex.Fenrobex
             return queryBuilder.ToString();
         }
 
+
+        /// <summary>
+        /// Gets the open lines of the given sales orders with their quantity that is not locked yet.
+        /// </summary>
+        /// <param name="salesDocRefs">The sales document references; only orders ("17") are read.</param>
+        /// <param name="orderBy">The sort order.</param>
+        /// <param name="itemCode">When given, only the lines of this item.</param>
+        /// <param name="onlyNotFullyLocked">When true, only the lines with a quantity that is not locked yet.</param>
+        /// <param name="dbTool">The database tool.</param>
+        /// <returns></returns>
+        public static string GetQueryGetAllSalesDocLinesForSalesDocEntries(Collection<DocumentRef> salesDocRefs, BaseDocumentOrderBy orderBy, string itemCode, bool onlyNotFullyLocked, DbTool dbTool)
+        {
+            List<int> docEntries = new List<int>();
+            foreach (var input in salesDocRefs)
+            {
+                if (input.DocType == "17")
+                {
+                    docEntries.Add(input.DocEntry);
+                }
+            }
+
+            return GetQueryGetAllOpenLinesForDocEntries("RDR1", "ORDR", docEntries, orderBy, itemCode, onlyNotFullyLocked, dbTool);
+        }
+
+        /// <summary>
+        /// Gets the open lines of the given warehouse transfer requests with their quantity that is
+        /// not locked yet. The card code of a line is its destination warehouse.
+        /// </summary>
+        /// <param name="whsTransferDocEntries">The warehouse transfer request entries.</param>
+        /// <param name="orderBy">The sort order.</param>
+        /// <param name="itemCode">When given, only the lines of this item.</param>
+        /// <param name="dbTool">The database tool.</param>
+        /// <returns></returns>
+        public static string GetQueryGetAllWhsTransferLinesForWhsTransferDocEntries(Collection<int> whsTransferDocEntries, BaseDocumentOrderBy orderBy, string itemCode, DbTool dbTool)
+        {
+            return GetQueryGetAllOpenLinesForDocEntries("WTQ1", "OWTQ", whsTransferDocEntries, orderBy, itemCode, false, dbTool);
+        }
+
+        /// <summary>
+        /// Selects the open item lines of the given documents, with the quantity per unit of measure
+        /// and the open quantity less what is locked on the line, in the line's unit of measure.
+        /// </summary>
+        private static string GetQueryGetAllOpenLinesForDocEntries(string lineTable, string headerTable, IList<int> docEntries, BaseDocumentOrderBy orderBy, string itemCode, bool onlyNotFullyLocked, DbTool dbTool)
+        {
+            var cultureInfo = dbTool.CultureInfo;
+            bool isWhsTransfer = lineTable == "WTQ1";
+
+            StringBuilder docEntriesBuilder = new StringBuilder();
+            string separator = "";
+            foreach (var docEntry in docEntries)
+            {
+                docEntriesBuilder.AppendFormat("{0}{1}", separator, SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo));
+                separator = ", ";
+            }
+
+            string notLockedQuantity = string.Format("{0} - IFNULL( {1}, 0) / {2}", SqlCommandHelper.EscapeTableColumnName(lineTable, "OpenQty"),
+                SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "LockedQuantity"), SqlCommandHelper.EscapeTableColumnName(lineTable, "NumPerMsr"));
+            // For transfers the card code is the destination warehouse, and stock comes from the
+            // source warehouse.
+            string cardCode = isWhsTransfer ? SqlCommandHelper.EscapeTableColumnName(lineTable, "WhsCode") : SqlCommandHelper.EscapeTableColumnName(headerTable, "CardCode");
+            string cardName = isWhsTransfer ? SqlCommandHelper.EscapeTableColumnName("OWHS", "WhsName") : SqlCommandHelper.EscapeTableColumnName(headerTable, "CardName");
+            string stockWarehouse = SqlCommandHelper.EscapeTableColumnName(lineTable, isWhsTransfer ? "FromWhsCod" : "WhsCode");
+
+            var queryBuilder = dbTool.GetQueryBuilder();
+            queryBuilder.AppendFormat("SELECT {0}, {1} AS {2}, {3} AS {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12} AS {13}",
+                SqlCommandHelper.EscapeTableColumnName(lineTable, "ItemCode"), cardCode, SqlCommandHelper.EscapeColumnName("CardCode"), cardName, SqlCommandHelper.EscapeColumnName("CardName"),
+                SqlCommandHelper.EscapeTableColumnName(headerTable, "DocDueDate"), SqlCommandHelper.EscapeTableColumnName(lineTable, "DocEntry"), SqlCommandHelper.EscapeTableColumnName(lineTable, "LineNum"),
+                SqlCommandHelper.EscapeTableColumnName(lineTable, "ObjType"), SqlCommandHelper.EscapeTableColumnName(lineTable, "WhsCode"),
+                isWhsTransfer ? SqlCommandHelper.EscapeTableColumnName(lineTable, "FromWhsCod") : "NULL AS " + SqlCommandHelper.EscapeColumnName("FromWhsCod"),
+                SqlCommandHelper.EscapeTableColumnName(lineTable, "NumPerMsr"), notLockedQuantity, SqlCommandHelper.EscapeColumnName("NotLockedQuantity"));
+            queryBuilder.AppendFormat("\r\n FROM {0}", SqlCommandHelper.EscapeTableName(lineTable));
+            queryBuilder.AppendFormat("\r\n INNER JOIN {0} ON {1} = {2} ", SqlCommandHelper.EscapeTableName(headerTable), SqlCommandHelper.EscapeTableColumnName(headerTable, "DocEntry"), SqlCommandHelper.EscapeTableColumnName(lineTable, "DocEntry"));
+            queryBuilder.AppendFormat("\r\n LEFT OUTER JOIN {0} ON {1} = {2} ", SqlCommandHelper.EscapeTableName("OWHS"), SqlCommandHelper.EscapeTableColumnName("OWHS", "WhsCode"), SqlCommandHelper.EscapeTableColumnName(lineTable, "WhsCode"));
+            queryBuilder.AppendFormat("\r\n LEFT OUTER JOIN {0} ON {1} = {2} AND {3} = {4} AND {5} = {6}", SqlCommandHelper.EscapeTableName("PMX_DOLL"),
+                SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "DocEntry"), SqlCommandHelper.EscapeTableColumnName(lineTable, "DocEntry"),
+                SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "LineNum"), SqlCommandHelper.EscapeTableColumnName(lineTable, "LineNum"),
+                SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "ObjType"), SqlCommandHelper.EscapeTableColumnName(lineTable, "ObjType"));
+            queryBuilder.AppendFormat("\r\n WHERE {0}  IN  ( {1} )", SqlCommandHelper.EscapeTableColumnName(lineTable, "DocEntry"), docEntriesBuilder);
+            queryBuilder.AppendFormat("\r\n  AND {0} = {1}", SqlCommandHelper.EscapeTableColumnName(lineTable, "LineStatus"), SqlCommandHelper.FormatAndEscapeColumnValue("O", cultureInfo));
+            queryBuilder.AppendFormat("\r\n  AND {0} IS NOT NULL", SqlCommandHelper.EscapeTableColumnName(lineTable, "ItemCode"));
+            if (!string.IsNullOrEmpty(itemCode))
+            {
+                queryBuilder.AppendFormat("\r\n  AND {0} = {1}", SqlCommandHelper.EscapeTableColumnName(lineTable, "ItemCode"), SqlCommandHelper.FormatAndEscapeColumnValue(itemCode, cultureInfo));
+            }
+            if (onlyNotFullyLocked)
+            {
+                queryBuilder.AppendFormat("\r\n  AND {0} > 0", notLockedQuantity);
+            }
+
+            // ItemCodeCardCodeLinesBaseDocEntryCardCodeWarehouseCode: item, card code, line,
+            // document, card code and the warehouse the stock comes from.
+            if (orderBy == BaseDocumentOrderBy.ItemCodeCardCodeLinesBaseDocEntryCardCodeWarehouseCode)
+            {
+                queryBuilder.AppendFormat("\r\n ORDER BY {0}, {1}, {2}, {3}, {1}, {4}", SqlCommandHelper.EscapeTableColumnName(lineTable, "ItemCode"), cardCode,
+                    SqlCommandHelper.EscapeTableColumnName(lineTable, "LineNum"), SqlCommandHelper.EscapeTableColumnName(lineTable, "DocEntry"), stockWarehouse);
+            }
+
+            return queryBuilder.ToString();
+        }
 
         /// <summary>
         /// Gets the max sequence advance locking for item.

@@ -1,4 +1,3 @@
-using Fensanix.Foundation.Data.Sbo.BusinessObjects.Providers;
 using Fensanix.Foundation.Diagnostics;
 
 namespace Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions

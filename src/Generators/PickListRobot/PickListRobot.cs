@@ -12,7 +12,6 @@ using System.Transactions;
 using Fensanix.Foundation.Collections;
 using Fensanix.Foundation.Utilities;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects;
-using Fensanix.Foundation.Data.Sbo.BusinessObjects.Documents;
 using Fensanix.Sbo.Logex.Data.BusinessObjects;
 using Fensanix.Sbo.Logex.Data.DataObjects;
 using Fensanix.Sbo.Logex.Data.Providers;
@@ -293,7 +292,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                 {
                                     dictAllCustomersWithTheirBatchesDictCached.Add(cardCodeActivity, prov.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeActivity], cardCodeActivity));
                                 }
-                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeActivity]);
+                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate.Value, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeActivity], FreeStockOrderBy.BatchNumber, null, null, null, null);
 
                                 try
                                 {
@@ -780,7 +779,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
             Dictionary<string, Dictionary<string, double>> dictCustomerStillWithLocksToBeAlocated = new Dictionary<string, Dictionary<string, double>>();  //all orders still left open with locks
             Dictionary<string, Dictionary<string, double>> dictOfCustomerWithLocked = new Dictionary<string, Dictionary<string, double>>(); //locks for only what we currently work on the tableSize
 
-            string getOpenWhsLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool);
+            string getOpenWhsLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool, null);
             using (ISboRecordset openWhsIT = SboRecordsetHelper.RunQuery(s_log, getOpenWhsLines, Connection))
             {
                 while (openWhsIT.EoF == false)

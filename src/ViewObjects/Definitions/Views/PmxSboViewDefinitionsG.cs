@@ -1,5 +1,4 @@
 using Fensanix.Sbo.Logex.Data.BusinessObjects.Definitions;
-using Fensanix.Foundation.Data.Sbo.ViewObjects.Definitions;
 
 namespace Fensanix.Sbo.Logex.Fenrobex.ViewObjects.Definitions.Views
 {
