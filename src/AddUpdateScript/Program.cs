@@ -29,8 +29,9 @@ namespace AddUpdateScript
     class Program
     {
         /// <summary>
-        /// The connection string fixes the server, the company database, the extra database and the
-        /// credentials; both transaction blocks in Execute open connections with it.
+        /// The connection string names the server, the company database, the extra database and the
+        /// credentials; both transaction blocks in Execute open connections with it. The program's
+        /// first argument, when given, replaces it.
         /// </summary>
         private static string CONNECTION_STRING = "Server=dev-server.example;CompanyDB=SBODemo_US_52;ExtraDb=SBODemo_US_52_PMX_EX;UseTrusted=False;DbUserName=sa;DbPassword=<DB_PASSWORD>;UserName=manager;Password=<PASSWORD>;Pooling=True;MinPoolSize=2;MaxPoolSize=10;ServerType=MSSQL2008;DBCultureInfo=en-US;LicenseServer=localhost:30000";
 
@@ -40,6 +41,11 @@ namespace AddUpdateScript
         {
             try
             {
+                if (args.Length > 0)
+                {
+                    CONNECTION_STRING = args[0];
+                }
+
                 // Only warnings and errors reach the console; the progress lines come from
                 // Console.WriteLine.
                 LogProvider.SetConsoleAppender("WARN");
@@ -113,13 +119,16 @@ namespace AddUpdateScript
                 ts.Complete();
             }
 
-            // Second scope opens a SQL connection and commits, but runs no view scripts.
+            // Second scope opens a SQL connection and installs the project's views.
             using (TransactionScope ts = PmxDbConnection.GetNewTransactionScope())
             using (PmxDbConnectionSql sqlConn = new PmxDbConnectionSql(CONNECTION_STRING))
             {
                 sqlConn.Open();
 
                 Console.WriteLine("Views");
+                RunViewSqlScript("PMX_G_OPEN_SALES_ORDER_LINES.sql", sqlConn);
+                RunViewSqlScript("PMX_G_OPEN_WHS_TRANSFER_LINES.sql", sqlConn);
+                RunViewSqlScript("PMX_G_PROPOSALS_TO_PICK_LIST.sql", sqlConn);
 
                 ts.Complete();
             }
@@ -207,6 +216,13 @@ namespace AddUpdateScript
             // Reads an embedded resource under the Scripts.Tables namespace of the assembly that
             // holds SboCommands.
             var sqlSchema = ResourceHelper.ReadResourceContentAsString(Assembly.GetAssembly(typeof(SboCommands)), "Fensanix.Sbo.Logex.Fenrobex.Scripts.Tables." + tableScript);
+            SboRecordsetHelper.RunSqlScript(s_log, sqlSchema, conn);
+        }
+
+        private static void RunViewSqlScript(string viewScript, PmxDbConnection conn)
+        {
+            // Same lookup as for tables, but under Scripts.Views.
+            var sqlSchema = ResourceHelper.ReadResourceContentAsString(Assembly.GetAssembly(typeof(SboCommands)), "Fensanix.Sbo.Logex.Fenrobex.Scripts.Views." + viewScript);
             SboRecordsetHelper.RunSqlScript(s_log, sqlSchema, conn);
         }
 
