@@ -36,12 +36,9 @@ namespace Fenrobex.Tests
         [Fact]
         public void AnUnreachableServerIsLoggedAndTheProgramEndsNormally()
         {
-            using (var db = new TestDatabase("unreachable"))
-            {
-                string output = db.Install("Server=127.0.0.1;Port=1;CompanyDB=none;DbUserName=none;DbPassword=none");
-                Assert.Contains("ERROR Program", output);
-                Assert.DoesNotContain("Done ...", output);
-            }
+            string output = TestDatabase.Run("AddUpdateScript", "Server=127.0.0.1;Port=1;CompanyDB=none;DbUserName=none;DbPassword=none");
+            Assert.Contains("ERROR Program", output);
+            Assert.DoesNotContain("Done ...", output);
         }
     }
 }

@@ -60,11 +60,19 @@ namespace Fenrobex.Tests
         /// <summary>
         /// Runs the built install program on this database and returns what it printed.
         /// </summary>
-        public string Install(string connectionString = null)
+        public string Install() => Run("AddUpdateScript", ConnectionString);
+
+        /// <summary>
+        /// Runs a built program of the solution and returns what it printed.
+        /// </summary>
+        public static string Run(string program, params string[] arguments)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AddUpdateScript.dll"));
-            start.ArgumentList.Add(connectionString ?? ConnectionString);
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
+            foreach (string argument in arguments)
+            {
+                start.ArgumentList.Add(argument);
+            }
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

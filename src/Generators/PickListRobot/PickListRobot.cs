@@ -507,6 +507,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         dictCustomerThatAlreadyHaveProdusedTryCan.Clear();
                         // Every new document starts out as possible.
                         alsoFulfillOrders = true;
+                        prevDocEntry = docEntry;
                     }
 
                     if (dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat.ContainsKey(mapKey1) == false)
