@@ -121,5 +121,39 @@ namespace Fenrobex.Tests
                 Assert.Equal(new (int?, double)[] { (1, 3.0), (2, 4.0), (3, 50.0) }, rows);
             }
         }
+
+        [Fact]
+        public void AllocateStockToOrderForTruckReservesEveryOpenLineAndGrowsItsLocks()
+        {
+            Order(1, "C1", null, 10);
+            m_db.Insert("RDR1", new { DocEntry = 1, LineNum = 1, ItemCode = "A", Quantity = 2, OpenQty = 2, WhsCode = "W1" });
+            string baseLocks = "SELECT BaseLine, ItemTransactionalInfoKey, Quantity, InvLockLevel, InvLockStatusCode, CardCode FROM PMX_INLD WHERE BaseEntry = 1 ORDER BY 1, 2";
+
+            new PmxGeneralFenrobexProvider(m_conn).AllocateStockToOrderForTruck(1, false);
+
+            // Line 0: batch 1 is too small, so batch 2 gives the rest; line 1 finds batch 1 taken.
+            Assert.Equal(new[] { new object[] { 0, 1, 3.0, "L", "RESERVED", "C1" }, new object[] { 0, 2, 7.0, "L", "RESERVED", "C1" }, new object[] { 1, 2, 2.0, "L", "RESERVED", "C1" } }, m_db.Rows(baseLocks));
+
+            // Batch 1 gets 5 more and line 0 wants 2 more: its lock on batch 1 grows.
+            m_db.Insert("PMX_INVT", new { ItemCode = "A", ItemTransactionalInfoKey = 1, QualityStatusCode = "OK", PmxWhsCode = "PW1", Quantity = 5 });
+            m_db.Rows("UPDATE RDR1 SET Quantity = 12, OpenQty = 12 WHERE DocEntry = 1 AND LineNum = 0");
+            new PmxGeneralFenrobexProvider(m_conn).AllocateStockToOrderForTruck(1, false);
+
+            Assert.Equal(new[] { new object[] { 0, 1, 5.0, "L", "RESERVED", "C1" }, new object[] { 0, 2, 7.0, "L", "RESERVED", "C1" }, new object[] { 1, 2, 2.0, "L", "RESERVED", "C1" } }, m_db.Rows(baseLocks));
+        }
+
+        [Fact]
+        public void AllocateStockForWhsTruckOrdersReservesTruckTransfersShortOfLocks()
+        {
+            m_db.Insert("OWTQ", new { DocEntry = 3, DocDueDate = new DateTime(2026, 12, 20), U_PMX_PLTY = "TRUCK" });
+            m_db.Insert("WTQ1", new { DocEntry = 3, LineNum = 0, ItemCode = "A", Quantity = 4, OpenQty = 4, FromWhsCod = "W1", WhsCode = "KLA" });
+            m_db.Insert("OWTQ", new { DocEntry = 4, DocDueDate = new DateTime(2026, 12, 20) });
+            m_db.Insert("WTQ1", new { DocEntry = 4, LineNum = 0, ItemCode = "A", Quantity = 2, OpenQty = 2, FromWhsCod = "W1", WhsCode = "KLA" });
+
+            new PickListRobot(m_conn).AllocateStockForWhsTruckOrders(null, null);
+
+            Assert.Equal(new[] { new object[] { 1, 3.0 }, new object[] { 2, 1.0 } }, Locks("BaseEntry = 3 AND BaseType = '1250000001' AND CardCode = 'KLA'"));
+            Assert.Empty(Locks("BaseEntry = 4"));
+        }
     }
 }

@@ -777,7 +777,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
         {
             PmxGeneralFenrobexProvider fenrobexGeneralProvider = new PmxGeneralFenrobexProvider(Connection);
 
-            Dictionary<string, Dictionary<string, double>> dictCustomerStillWithLocksToBeAlocated = new Dictionary<string, Dictionary<string, double>>();  //all orders still left open with locks
+            Dictionary<string, Dictionary<string, double>> dictCustomerStillWithLocksToBeAlocated = new Dictionary<string, Dictionary<string, double>>();  //customer-level locks still open per customer and item, as the lines report them
             Dictionary<string, Dictionary<string, double>> dictOfCustomerWithLocked = new Dictionary<string, Dictionary<string, double>>(); //locks for only what we currently work on the tableSize
 
             string getOpenWhsLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool, null);
@@ -796,11 +796,13 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         if (dictOfCustomerWithLocked.ContainsKey(cardCodeActivity) == false)
                         {
                             dictOfCustomerWithLocked.Add(cardCodeActivity, new Dictionary<string, double>());
+                            dictCustomerStillWithLocksToBeAlocated.Add(cardCodeActivity, new Dictionary<string, double>());
                         }
 
                         if (dictOfCustomerWithLocked[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
                         {
                             dictOfCustomerWithLocked[cardCodeActivity].Add(itemCodeActivity, 0);
+                            dictCustomerStillWithLocksToBeAlocated[cardCodeActivity].Add(itemCodeActivity, lockedQuantityCardCode);
                         }
 
                         foreach (string customerCode in dictOfCustomerWithLocked.Keys)
