@@ -7,8 +7,7 @@ using Fensanix.Foundation.Data.SqlClient;
 namespace Fensanix.Foundation.Data.DbClient
 {
     /// <summary>
-    /// Layout flags of the query builder. The stand-in's builder adds no tabs or line feeds of its
-    /// own, so they only record what the caller asked for.
+    /// Layout flags of the query builder: no tabs, no line feeds of its own.
     /// </summary>
     [Flags]
     public enum QBF
@@ -42,7 +41,6 @@ namespace Fensanix.Foundation.Data.DbClient
     {
         private readonly StringBuilder m_text = new StringBuilder();
         private readonly CultureInfo m_cultureInfo;
-        private QBF m_flags;
 
         public DbQueryBuilder(CultureInfo cultureInfo)
         {
@@ -64,9 +62,11 @@ namespace Fensanix.Foundation.Data.DbClient
             return SqlCommandHelper.FormatAndEscapeColumnValue(value, m_cultureInfo);
         }
 
+        /// <summary>
+        /// The stand-in's builder adds no tabs or line feeds of its own, so every layout is kept.
+        /// </summary>
         public void Flags(QBF flags)
         {
-            m_flags = flags;
         }
 
         public override string ToString()

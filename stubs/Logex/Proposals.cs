@@ -163,14 +163,9 @@ namespace Fensanix.Sbo.Logex.Data.Providers
 
             private sealed class Block : IDisposable
             {
-                private int m_disposed;
-
                 public void Dispose()
                 {
-                    if (Interlocked.Exchange(ref m_disposed, 1) == 0)
-                    {
-                        Interlocked.Decrement(ref s_blocks);
-                    }
+                    Interlocked.Decrement(ref s_blocks);
                 }
             }
         }
