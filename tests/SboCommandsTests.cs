@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions;
 using Fensanix.Foundation.Data.Sbo.DataObjects;
-using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Sbo.Logex.Data.DataObjects;
 using Fensanix.Sbo.Logex.Fenrobex;
 using Xunit;
@@ -41,18 +40,7 @@ namespace Fenrobex.Tests
             m_db.Insert("PMX_INLD", new { ItemCode = "A", Quantity = locked, BaseType = objType, BaseEntry = docEntry, BaseLine = 0 });
         }
 
-        private List<object> Column(string query, string column)
-        {
-            var values = new List<object>();
-            using (ISboRecordset recordset = SboRecordsetHelper.RunQuery(null, query, m_conn))
-            {
-                for (; !recordset.EoF; recordset.MoveNext())
-                {
-                    values.Add(recordset.GetTypedValue<object>(column));
-                }
-            }
-            return values;
-        }
+        private List<object> Column(string query, string column) => TestDatabase.Column(m_conn, query, column);
 
         [Fact]
         public void PartialSalesProposalsAreFoundForOrdersAndInvoices()
@@ -104,7 +92,7 @@ namespace Fenrobex.Tests
 
             string notLocked = SboCommands.GetQueryGetAllSalesDocLinesForSalesDocEntries(order, orderBy, null, true, m_conn.DbTool);
             Assert.Equal(new object[] { 0 }, Column(notLocked, "LineNum"));
-            Assert.Equal(new object[] { 6.0 }, Column(notLocked, "NotLockedQuantity").ConvertAll(v => (object)Convert.ToDouble(v)));
+            Assert.Equal(new object[] { 6.0 }, Column(notLocked, "NotLockedQuantity"));
             Assert.Equal(new object[] { "C1" }, Column(notLocked, "CardCode"));
             Assert.Equal(new object[] { 1, 0 }, Column(SboCommands.GetQueryGetAllSalesDocLinesForSalesDocEntries(order, orderBy, null, false, m_conn.DbTool), "LineNum"));
             Assert.Equal(new object[] { 1 }, Column(SboCommands.GetQueryGetAllSalesDocLinesForSalesDocEntries(order, orderBy, "A", false, m_conn.DbTool), "LineNum"));
@@ -122,7 +110,7 @@ namespace Fenrobex.Tests
             Assert.Equal(new object[] { "KLA" }, Column(query, "CardCode"));
             Assert.Equal(new object[] { "Customer warehouse" }, Column(query, "CardName"));
             Assert.Equal(new object[] { "W1" }, Column(query, "FromWhsCod"));
-            Assert.Equal(new object[] { 6.0 }, Column(query, "NotLockedQuantity").ConvertAll(v => (object)Convert.ToDouble(v)));
+            Assert.Equal(new object[] { 6.0 }, Column(query, "NotLockedQuantity"));
         }
     }
 }

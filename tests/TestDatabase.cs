@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Fensanix.Foundation.Data.Sbo;
+using Fensanix.Foundation.Data.Sbo.Utilities;
 using MySqlConnector;
 using Xunit;
 
@@ -83,6 +85,23 @@ namespace Fenrobex.Tests
         }
 
         /// <summary>
+        /// One column of a query's rows, read through the framework's recordset; decimals as doubles.
+        /// </summary>
+        public static List<object> Column(PmxDbConnection connection, string query, string column = "DocEntry")
+        {
+            var values = new List<object>();
+            using (ISboRecordset recordset = SboRecordsetHelper.RunQuery(null, query, connection))
+            {
+                for (; !recordset.EoF; recordset.MoveNext())
+                {
+                    object value = recordset.GetTypedValue<object>(column);
+                    values.Add(value is decimal quantity ? (double)quantity : value);
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
         /// Inserts a row whose columns are the properties of the given object.
         /// </summary>
         public void Insert(string table, object row)
@@ -112,7 +131,7 @@ namespace Fenrobex.Tests
                 connection.Open();
                 using (var reader = command.ExecuteReader())
                 {
-                    var rows = new System.Collections.Generic.List<object[]>();
+                    var rows = new List<object[]>();
                     while (reader.Read())
                     {
                         var row = new object[reader.FieldCount];

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Fensanix.Foundation.Data.Sbo;
-using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Sbo.Logex.Fenrobex;
 using Xunit;
 
@@ -60,19 +59,7 @@ namespace Fenrobex.Tests
 
         public void Dispose() => m_conn.Dispose();
 
-        private List<object> Column(string query, string column = "DocEntry")
-        {
-            var values = new List<object>();
-            using (ISboRecordset recordset = SboRecordsetHelper.RunQuery(null, query, m_conn))
-            {
-                for (; !recordset.EoF; recordset.MoveNext())
-                {
-                    object value = recordset.GetTypedValue<object>(column);
-                    values.Add(value is decimal quantity ? (double)quantity : value);
-                }
-            }
-            return values;
-        }
+        private List<object> Column(string query, string column = "DocEntry") => TestDatabase.Column(m_conn, query, column);
 
         [Fact]
         public void OpenSalesOrderLinesAreFilteredAndSortedForPicking()
