@@ -134,12 +134,13 @@ namespace Fenrobex.Tests
             // Line 0: batch 1 is too small, so batch 2 gives the rest; line 1 finds batch 1 taken.
             Assert.Equal(new[] { new object[] { 0, 1, 3.0, "L", "RESERVED", "C1" }, new object[] { 0, 2, 7.0, "L", "RESERVED", "C1" }, new object[] { 1, 2, 2.0, "L", "RESERVED", "C1" } }, m_db.Rows(baseLocks));
 
-            // Batch 1 gets 5 more and line 0 wants 2 more: its lock on batch 1 grows.
-            m_db.Insert("PMX_INVT", new { ItemCode = "A", ItemTransactionalInfoKey = 1, QualityStatusCode = "OK", PmxWhsCode = "PW1", Quantity = 5 });
+            // Batch 1 gets 1 more and line 0 wants 2 more: its lock on batch 1 grows to the
+            // batch's stock of 4, as the line's own lock counts as taken, and batch 2 gives the rest.
+            m_db.Insert("PMX_INVT", new { ItemCode = "A", ItemTransactionalInfoKey = 1, QualityStatusCode = "OK", PmxWhsCode = "PW1", Quantity = 1 });
             m_db.Rows("UPDATE RDR1 SET Quantity = 12, OpenQty = 12 WHERE DocEntry = 1 AND LineNum = 0");
             new PmxGeneralFenrobexProvider(m_conn).AllocateStockToOrderForTruck(1, false);
 
-            Assert.Equal(new[] { new object[] { 0, 1, 5.0, "L", "RESERVED", "C1" }, new object[] { 0, 2, 7.0, "L", "RESERVED", "C1" }, new object[] { 1, 2, 2.0, "L", "RESERVED", "C1" } }, m_db.Rows(baseLocks));
+            Assert.Equal(new[] { new object[] { 0, 1, 4.0, "L", "RESERVED", "C1" }, new object[] { 0, 2, 8.0, "L", "RESERVED", "C1" }, new object[] { 1, 2, 2.0, "L", "RESERVED", "C1" } }, m_db.Rows(baseLocks));
         }
 
         [Fact]

@@ -136,8 +136,9 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                                 pmxWarehouseCode = whsCodeProvider.GetPmxWarehouseCodeForSboWarehouse(openOrderLinesView.SboWhsCode);          
                             }
                             // Only unexpired stock of shippable quality is asked for, judged
-                            // against the line's due date. This line's own reservations are passed
-                            // as ignored, and rows come ordered by batch number.
+                            // against the line's due date. No document line is ignored, so this
+                            // line's own reservations count as taken, and rows come ordered by
+                            // batch number.
                             using (PmxGetFreeStockBatchNumberBestBeforeDateView validStockView = GetFreeStock(qualityStatusesThatCanBeShipped,                
                                                                                                              pmxWarehouseCode,                
                                                                                                              openOrderLinesView.ItemCode,    
@@ -148,9 +149,9 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                                                                                                              true,
                                                                                                              shelfLifes,
                                                                                                              FreeStockOrderBy.BatchNumber,
-                                                                                                             docEntry, 
-                                                                                                             openOrderLinesView.LineNum,
-                                                                                                             openOrderLinesView.ObjectType,
+                                                                                                             null, 
+                                                                                                             null,
+                                                                                                             null,
                                                                                                              null))
                             {
                                 while (!validStockView.EoF)
