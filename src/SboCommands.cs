@@ -293,7 +293,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex
                 // matches through the outer join, with a null LockedQuantity.
                 queryBuilder.AppendFormat("\r\n LEFT OUTER JOIN {0} AS {1} ON {2} = {3} AND {4} = {5} AND {6} = {7}",
                     string.Format(
-" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2}, {4} ) \r\n",
+" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2} ) \r\n",
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "DocEntry"),
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "LineNum"),
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "ObjType"),
@@ -358,7 +358,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex
                 // orders.
                 queryBuilder.AppendFormat("\r\n LEFT OUTER JOIN {0} AS {1} ON {2} = {3} AND {4} = {5} AND {6} = {7}",
                     string.Format(
-" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2}, {4} ) \r\n",
+" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2} ) \r\n",
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "DocEntry"),
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "LineNum"),
                     SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "ObjType"),
@@ -446,7 +446,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex
                                         SqlCommandHelper.EscapeTableColumnName("WTR1", "BaseLine"), SqlCommandHelper.EscapeTableColumnName("WTQ1", "LineNum"),
                                         SqlCommandHelper.EscapeTableColumnName("WTR1", "BaseType"), SqlCommandHelper.EscapeTableColumnName("WTQ1", "ObjType"));
             queryBuilder.AppendFormat("\r\n LEFT OUTER JOIN {0} AS {1} ON {2} = {3} AND {4} = {5} AND {6} = {7}",
-                                        string.Format(" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2}, {4} ) \r\n",
+                                        string.Format(" \r\n( SELECT {0},{1}, {2}, SUM({3}) AS {4} FROM {5} GROUP BY {0}, {1}, {2} ) \r\n",
                                                   SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "DocEntry"),
                                                   SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "LineNum"),
                                                   SqlCommandHelper.EscapeTableColumnName("PMX_DOLL", "ObjType"),

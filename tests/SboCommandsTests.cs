@@ -31,13 +31,17 @@ namespace Fenrobex.Tests
         }
 
         /// <summary>
-        /// A document line of 10 with an open proposal line and a lock of the given size.
+        /// A document line of 10 with an open proposal line and locks of the given size, in two
+        /// PMX_DOLL rows of different quantities: here each lock is a row of its own, as the
+        /// queries' sum per line allows for.
         /// </summary>
         private void ProposedLine(string lines, string objType, int docEntry, double locked)
         {
+            m_db.Rows("CREATE OR REPLACE VIEW PMX_DOLL AS SELECT BaseEntry AS DocEntry, BaseLine AS LineNum, BaseType AS ObjType, Quantity AS LockedQuantity FROM PMX_INLD WHERE BaseEntry IS NOT NULL");
             m_db.Insert(lines, new { DocEntry = docEntry, LineNum = 0, ObjType = objType, Quantity = 10, OpenQty = 10 });
             m_db.Insert("PMX_PLPL", new { DocEntry = 100 + docEntry, LineNum = 0, BaseType = objType, BaseEntry = docEntry, BaseLine = 0, Quantity = 10, OpenQty = 10 });
-            m_db.Insert("PMX_INLD", new { ItemCode = "A", Quantity = locked, BaseType = objType, BaseEntry = docEntry, BaseLine = 0 });
+            m_db.Insert("PMX_INLD", new { ItemCode = "A", Quantity = locked - 1, BaseType = objType, BaseEntry = docEntry, BaseLine = 0 });
+            m_db.Insert("PMX_INLD", new { ItemCode = "A", Quantity = 1, BaseType = objType, BaseEntry = docEntry, BaseLine = 0 });
         }
 
         private List<object> Column(string query, string column) => TestDatabase.Column(m_conn, query, column);

@@ -66,6 +66,7 @@ namespace Fenrobex.Tests
             Order(4, "C1", null, 5);
             Order(5, "C3", "TRUCK", 2);
             Lock("C3", 5, 2, 2);
+            Order(6, null, "TRUCK", 1);
 
             new PickListRobot(m_conn).AllocateStockForTruckOrders(null, null, false);
 
@@ -80,6 +81,8 @@ namespace Fenrobex.Tests
             Assert.Empty(Locks("BaseEntry = 4"));
             Assert.Equal(new[] { new object[] { 2, 2.0 } }, Locks("BaseEntry = 5"));
             Assert.Empty(Locks("ItemTransactionalInfoKey IN (3, 4)"));
+            // A truck order with no card code is reserved too.
+            Assert.Equal(new[] { new object[] { 2, 1.0 } }, Locks("BaseEntry = 6"));
         }
 
         [Fact]

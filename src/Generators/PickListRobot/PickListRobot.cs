@@ -198,6 +198,8 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         double lockedDocument = openSOIT.GetTypedValue<double>("LockedQuantityDocument");
                         string pmxWhsCode = openSOIT.GetTypedValue<string>("PmxWhsCode");
                         string cardCodeActivity = openSOIT.GetTypedValue<string>("CardCode");
+                        // The dictionaries use the first pass's placeholder for lines with no card code.
+                        string cardCodeKey = string.IsNullOrEmpty(cardCodeActivity) ? "NO_CARD_CODE" : cardCodeActivity;
                         string cardNameActivity = openSOIT.GetTypedValue<string>("CardName");
                         string itemCodeActivity = openSOIT.GetTypedValue<string>("ItemCode");
                         DateTime? docDueDate = openSOIT.GetTypedValue<DateTime>("DocDueDate");
@@ -225,14 +227,14 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                             (Connection as System.Data.Common.DbConnection).EnlistTransaction(Transaction.Current);
                             PmxInventoryLockingDetailProvider prov1 = new PmxInventoryLockingDetailProvider(this.Connection);
 
-                            string mapKey1 = string.Format("{0}|{1}|{2}|{3}", cardCodeActivity, objType, itemCodeActivity, pmxWhsCode);
+                            string mapKey1 = string.Format("{0}|{1}|{2}|{3}", cardCodeKey, objType, itemCodeActivity, pmxWhsCode);
 
                             //First lookup if we have truck orders which are not fulfilled..
                             //Look for orders that have truck and have the same customer and item.
                             //and still some locks to match out (since same customer will be on the same truck
                             if (dictLockedQuantityCardCode[mapKey1] > 0)
                             {
-                                CollectionWithDispose<PmxInventoryLockingDetail> icDetails = prov1.GetInventoryLockingDetailsByCustomerOrOrder(itemCodeActivity, cardCodeActivity, objType, null, null, true);
+                                using CollectionWithDispose<PmxInventoryLockingDetail> icDetails = prov1.GetInventoryLockingDetailsByCustomerOrOrder(itemCodeActivity, cardCodeActivity, objType, null, null, true);
                                 //First take what we have for same order, for order items that were not able to get..
                                 if (icDetails != null && icDetails.Count > 0)
                                 {
@@ -288,11 +290,11 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                             {
                                 // The shelf-life data is built once per customer, from all items
                                 // that customer has on the open lines read in the first pass.
-                                if (dictAllCustomersWithTheirBatchesDictCached.ContainsKey(cardCodeActivity) == false)
+                                if (dictAllCustomersWithTheirBatchesDictCached.ContainsKey(cardCodeKey) == false)
                                 {
-                                    dictAllCustomersWithTheirBatchesDictCached.Add(cardCodeActivity, prov.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeActivity], cardCodeActivity));
+                                    dictAllCustomersWithTheirBatchesDictCached.Add(cardCodeKey, prov.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeKey], cardCodeActivity));
                                 }
-                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate.Value, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeActivity], FreeStockOrderBy.BatchNumber, null, null, null, null);
+                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate.Value, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeKey], FreeStockOrderBy.BatchNumber, null, null, null, null);
 
                                 try
                                 {

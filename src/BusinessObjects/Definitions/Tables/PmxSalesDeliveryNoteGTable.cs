@@ -18,13 +18,12 @@ namespace Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions.Tables
       public new class Columns : Data.BusinessObjects.Definitions.Tables.PmxSalesDeliveryNoteTable.Columns
       {
         /// <summary>
-        /// Not created by Execute. Its NAME prefix "U_PMX_GYM_" differs from NAME_WITHOUT_U_, so
-        /// the two do not match.
+        /// Not created by Execute.
         /// </summary>
         public static class Imperatief
         {
           public const string NAME = "U_PMX_GYM_IMPE";
-          public const string NAME_WITHOUT_U_ = "PMX_G_IMPE";
+          public const string NAME_WITHOUT_U_ = "PMX_GYM_IMPE";
           public const string DESCR = "Is order imperatief";
           public const SboFieldType TYPE = SboFieldType.ALPHANUMERIC;
           public const int SIZE = 1;
