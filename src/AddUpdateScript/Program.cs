@@ -20,8 +20,6 @@ using Fensanix.Sbo.Logex.Fenrobex.BusinessObjects;
 using Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions;
 using Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions.Tables;
 using Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot;
-using PmxSboConstG = Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions.PmxExtensionParameterCodesG;
-using PmxSboConfigurationConstG = Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions.PmxConfigCodesFenrobex;
 
 
 namespace AddUpdateScript
@@ -79,13 +77,11 @@ namespace AddUpdateScript
                     conn.Open();
                     Console.WriteLine("Connection is open to database");
 
-                    SboUserFieldMDProvider udoItemDan = new SboUserFieldMDProvider(conn);
-                    // These definitions repeat the constants in PmxSalesDeliveryNoteGTable by
-                    // literal value; keep both in step.
-                    var udfenHf63 = new SboColumnDefinitionAttribute("U_PMX_G_WEIGHT", "Store the weight", SboFieldType.FLOAT, 0, SboFieldSubType.MEASUREMENT);
-                    udoItemDan.AddUpdateUserfield("ODLN", udfenHf63);
-                    var udfenHf64= new SboColumnDefinitionAttribute("U_PMX_G_COLLI", "Number of colli", SboFieldType.INTEGER, 0, SboFieldSubType.NONE);
-                    udoItemDan.AddUpdateUserfield("ODLN", udfenHf64);
+                    SboUserFieldMDProvider userFieldProvider = new SboUserFieldMDProvider(conn);
+                    var weightField = new SboColumnDefinitionAttribute(PmxSalesDeliveryNoteGTable.Columns.TotalWeight.NAME, PmxSalesDeliveryNoteGTable.Columns.TotalWeight.DESCR, PmxSalesDeliveryNoteGTable.Columns.TotalWeight.TYPE, PmxSalesDeliveryNoteGTable.Columns.TotalWeight.SIZE, PmxSalesDeliveryNoteGTable.Columns.TotalWeight.SUB_TYPE);
+                    userFieldProvider.AddUpdateUserfield("ODLN", weightField);
+                    var colliField = new SboColumnDefinitionAttribute(PmxSalesDeliveryNoteGTable.Columns.NumberOfColli.NAME, PmxSalesDeliveryNoteGTable.Columns.NumberOfColli.DESCR, PmxSalesDeliveryNoteGTable.Columns.NumberOfColli.TYPE, PmxSalesDeliveryNoteGTable.Columns.NumberOfColli.SIZE, PmxSalesDeliveryNoteGTable.Columns.NumberOfColli.SUB_TYPE);
+                    userFieldProvider.AddUpdateUserfield("ODLN", colliField);
 
                     var p = new PmxDbVersionUpdaterProvider(conn);
                     // The table must exist before the object that registers it as a user-defined
@@ -99,7 +95,7 @@ namespace AddUpdateScript
 
                     Console.WriteLine("Client Parameters");
                     // Short code is "GLS-OD": GLS_OUT_DIR with its first two characters removed.
-                    new PmxDbVersionUpdaterProvider(conn).AddUpdateExtensionParameter(PmxSboConstG.GLS_OUT_DIR, "G - GLS output directory", "PACKTCPS", "CONVSTR", @"C:\Fensanix\Interface\Out\GLS", PmxSboConstG.GLS_OUT_DIR.Substring(2));
+                    new PmxDbVersionUpdaterProvider(conn).AddUpdateExtensionParameter(PmxExtensionParameterCodesG.GLS_OUT_DIR, "G - GLS output directory", "PACKTCPS", "CONVSTR", @"C:\Fensanix\Interface\Out\GLS", PmxExtensionParameterCodesG.GLS_OUT_DIR.Substring(2));
 
                     #endregion
 
@@ -107,8 +103,8 @@ namespace AddUpdateScript
 
                     // Account values are written only when the config row is new; reruns keep
                     // whatever is already set.
-                    AddUpdatePmxConfig(PmxSboConfigurationConstG.GLS_ACCOUNT_NUMBER_PARCEL, "FENROBEX - GLS Account code parcels", "CONVSTR", "<GLS_PARCEL_ACCOUNT_NUMBER>", conn);
-                    AddUpdatePmxConfig(PmxSboConfigurationConstG.GLS_ACCOUNT_NUMBER_FREIGHT, "FENROBEX - GLS Account code freight", "CONVSTR", "<GLS_FREIGHT_ACCOUNT_NUMBER>", conn);
+                    AddUpdatePmxConfig(PmxConfigCodesFenrobex.GLS_ACCOUNT_NUMBER_PARCEL, "FENROBEX - GLS Account code parcels", "CONVSTR", "<GLS_PARCEL_ACCOUNT_NUMBER>", conn);
+                    AddUpdatePmxConfig(PmxConfigCodesFenrobex.GLS_ACCOUNT_NUMBER_FREIGHT, "FENROBEX - GLS Account code freight", "CONVSTR", "<GLS_FREIGHT_ACCOUNT_NUMBER>", conn);
 
                     #endregion
 

@@ -8,7 +8,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.BusinessObjects.Definitions.Tables
 {
     /// <summary>
     /// Field definitions for delivery notes. Execute creates the weight and parcel-count fields on
-    /// ODLN with literal values that must stay equal to these constants.
+    /// ODLN from these constants.
     /// </summary>
     public class PmxSalesDeliveryNoteGTable : Data.BusinessObjects.Definitions.Tables.PmxSalesDeliveryNoteTable
     {
