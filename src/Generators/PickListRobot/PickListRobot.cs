@@ -202,12 +202,10 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         string cardCodeKey = string.IsNullOrEmpty(cardCodeActivity) ? "NO_CARD_CODE" : cardCodeActivity;
                         string cardNameActivity = openSOIT.GetTypedValue<string>("CardName");
                         string itemCodeActivity = openSOIT.GetTypedValue<string>("ItemCode");
-                        DateTime? docDueDate = openSOIT.GetTypedValue<DateTime>("DocDueDate");
+                        DateTime docDueDate = openSOIT.GetTypedValue<DateTime>("DocDueDate");
                         string objType = openSOIT.GetTypedValue<string>("ObjType");
                         double quantity = openSOIT.GetTypedValue<double>("OpenQuantityForProposal");
 
-                        double lockedQuantityCardCode = openSOIT.GetTypedValue<double>("LockedQuantityCardCode");
-                        double freeQuantity = openSOIT.GetTypedValue<double>("FreeQuantity");
                         // Open quantity minus what is already locked on this document line. For
                         // example, 10 open with 4 locked leaves 6 to lock. Zero or less means the
                         // line is skipped.
@@ -224,7 +222,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         // the loop.
                         using (TransactionScope ts = PmxDbConnection.GetNewTransactionScope())
                         {
-                            (Connection as System.Data.Common.DbConnection).EnlistTransaction(Transaction.Current);
+                            Connection.EnlistTransaction(Transaction.Current);
                             PmxInventoryLockingDetailProvider prov1 = new PmxInventoryLockingDetailProvider(this.Connection);
 
                             string mapKey1 = string.Format("{0}|{1}|{2}|{3}", cardCodeKey, objType, itemCodeActivity, pmxWhsCode);
@@ -263,11 +261,10 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                         {
                                             oldMovementInventory.Quantity = oldMovementInventory.Quantity - quantityPTK;
 
-                                            PmxInventoryLockingDetail newMovementInventory = prov1.GetNewBO();
                                             // The copy keeps item, batch, status and warehouse
                                             // from the old lock; only the base document and
                                             // quantity differ.
-                                            newMovementInventory = RuntimeHelper.DeepCopy(oldMovementInventory);
+                                            PmxInventoryLockingDetail newMovementInventory = RuntimeHelper.DeepCopy(oldMovementInventory);
                                             newMovementInventory.BaseEntry = docEntry;
                                             newMovementInventory.BaseLine = lineNum;
                                             newMovementInventory.BaseType = objType;
@@ -294,7 +291,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                 {
                                     dictAllCustomersWithTheirBatchesDictCached.Add(cardCodeKey, prov.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeKey], cardCodeActivity));
                                 }
-                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate.Value, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeKey], FreeStockOrderBy.BatchNumber, null, null, null, null);
+                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeKey], FreeStockOrderBy.BatchNumber, null, null, null, null);
 
                                 try
                                 {
@@ -654,7 +651,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                     {
                         using (TransactionScope ts = PmxDbConnection.GetNewTransactionScope())
                         {
-                            (Connection as System.Data.Common.DbConnection).EnlistTransaction(Transaction.Current);
+                            Connection.EnlistTransaction(Transaction.Current);
                             Console.Write("\nWarehouse {0} for '{1}' rows", kvpItem.Key, docEntries.Count);
 
                             Collection<int> createdDraftIds = null;
@@ -693,7 +690,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                         {
                                             try
                                             {
-                                                (Connection as System.Data.Common.DbConnection).EnlistTransaction(Transaction.Current);
+                                                Connection.EnlistTransaction(Transaction.Current);
                                                 //It seems that the doc could not be alocated fully...we do not support this, so desolete the proposal
                                                 int docEntryPropDraft = allDocsPartiallyProposals.GetTypedValue<int>("DocEntry");
 
@@ -762,7 +759,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                 {
                     using (TransactionScope ts = PmxDbConnection.GetNewTransactionScope())
                     {
-                        (Connection as System.Data.Common.DbConnection).EnlistTransaction(Transaction.Current);
+                        Connection.EnlistTransaction(Transaction.Current);
                         pickListProv.GeneratePickListWave(new Collection<int> { docEntryProps });
                         ts.Complete();
                     }
