@@ -125,27 +125,27 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
         {
             PmxGeneralFenrobexProvider fenrobexGeneralProvider = new PmxGeneralFenrobexProvider(Connection);
 
-            string getOpenOrLines = null;
+            string getOpenLines = null;
             if (isForWhsTransfer == false)
             {
-                getOpenOrLines = SboCommands.GetOpenSalesOrderLines(cardCode, null, dueDate, Connection.DbTool, true);
+                getOpenLines = SboCommands.GetOpenSalesOrderLines(cardCode, null, dueDate, Connection.DbTool, true);
             }
             else
             {
-                getOpenOrLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool, true);
+                getOpenLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool, true);
             }
 
             // Reads the result twice. The first pass collects each customer's items and the
             // customer-level locked quantity per key. After MoveFirst, the second pass does the
             // locking.
-            using (ISboRecordset openSOIT = SboRecordsetHelper.RunQuery(s_log, getOpenOrLines, Connection))
+            using (ISboRecordset openSOIT = SboRecordsetHelper.RunQuery(s_log, getOpenLines, Connection))
             {
                 // An empty result leaves without touching any lock.
                 if (openSOIT.EoF)
                     return;
 
                 PmxDictionary<string, List<string>> dictOfItemForCustomer = new PmxDictionary<string, List<string>>();
-                PmxDictionary<string, PmxDictionary<string, int?>> dictAllCustomersWithTheirBatchesDictCached = new PmxDictionary<string, PmxDictionary<string, int?>>();
+                PmxDictionary<string, PmxDictionary<string, int?>> dictShelfLifesPerCustomerCached = new PmxDictionary<string, PmxDictionary<string, int?>>();
                 PmxDictionary<string, double> dictLockedQuantityCardCode = new PmxDictionary<string, double>();
                 while (openSOIT.EoF == false)
                 {
@@ -174,10 +174,10 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                     // The key is card code, object type, item and warehouse, for example
                     // "C1|17|A100|WH1". Only the first row per key is stored, so later rows with
                     // the same key do not overwrite the starting balance.
-                    string mapKey1 = string.Format("{0}|{1}|{2}|{3}", cardCodeVar, objType, itemCodeVar, pmxWhsCode);
-                    if (dictLockedQuantityCardCode.ContainsKey(mapKey1) == false)
+                    string customerLockKey = string.Format("{0}|{1}|{2}|{3}", cardCodeVar, objType, itemCodeVar, pmxWhsCode);
+                    if (dictLockedQuantityCardCode.ContainsKey(customerLockKey) == false)
                     {
-                        dictLockedQuantityCardCode.Add(mapKey1, lockedQuantityCardCode);
+                        dictLockedQuantityCardCode.Add(customerLockKey, lockedQuantityCardCode);
                     }
 
                     openSOIT.MoveNext();
@@ -185,7 +185,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                 // Rewinds for the second pass over the same rows.
                 openSOIT.MoveFirst();
 
-                PmxItemAllConnectionsProvider prov = new PmxItemAllConnectionsProvider(Connection);
+                PmxItemAllConnectionsProvider itemProvider = new PmxItemAllConnectionsProvider(Connection);
                 ReadOnlyCollection<string> statusCodes = new PmxQualityStatusProvider(Connection).GetQualityStatusesCanBeShippedAsCollection();
 
                 while (openSOIT.EoF == false)
@@ -209,9 +209,9 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         // Open quantity minus what is already locked on this document line. For
                         // example, 10 open with 4 locked leaves 6 to lock. Zero or less means the
                         // line is skipped.
-                        double quantityPTK = quantity - lockedDocument;
+                        double quantityToLock = quantity - lockedDocument;
                         // Leave if nothing to lock
-                        if (quantityPTK <= 0)
+                        if (quantityToLock <= 0)
                         {
                             openSOIT.MoveNext();
                             continue;
@@ -223,59 +223,59 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         using (TransactionScope ts = PmxDbConnection.GetNewTransactionScope())
                         {
                             Connection.EnlistTransaction(Transaction.Current);
-                            PmxInventoryLockingDetailProvider prov1 = new PmxInventoryLockingDetailProvider(this.Connection);
+                            PmxInventoryLockingDetailProvider lockingDetailProvider = new PmxInventoryLockingDetailProvider(this.Connection);
 
-                            string mapKey1 = string.Format("{0}|{1}|{2}|{3}", cardCodeKey, objType, itemCodeActivity, pmxWhsCode);
+                            string customerLockKey = string.Format("{0}|{1}|{2}|{3}", cardCodeKey, objType, itemCodeActivity, pmxWhsCode);
 
                             //First lookup if we have truck orders which are not fulfilled..
                             //Look for orders that have truck and have the same customer and item.
                             //and still some locks to match out (since same customer will be on the same truck
-                            if (dictLockedQuantityCardCode[mapKey1] > 0)
+                            if (dictLockedQuantityCardCode[customerLockKey] > 0)
                             {
-                                using CollectionWithDispose<PmxInventoryLockingDetail> icDetails = prov1.GetInventoryLockingDetailsByCustomerOrOrder(itemCodeActivity, cardCodeActivity, objType, null, null, true);
+                                using CollectionWithDispose<PmxInventoryLockingDetail> icDetails = lockingDetailProvider.GetInventoryLockingDetailsByCustomerOrOrder(itemCodeActivity, cardCodeActivity, objType, null, null, true);
                                 //First take what we have for same order, for order items that were not able to get..
                                 if (icDetails != null && icDetails.Count > 0)
                                 {
                                     for (int iLoop = 0; iLoop < icDetails.Count; iLoop++)
                                     {
-                                        PmxInventoryLockingDetail oldMovementInventory = icDetails[iLoop];
+                                        PmxInventoryLockingDetail oldLockingDetail = icDetails[iLoop];
 
                                         // Locks from another warehouse cannot serve this line.
-                                        if (oldMovementInventory.PmxWhsCode != pmxWhsCode)
+                                        if (oldLockingDetail.PmxWhsCode != pmxWhsCode)
                                             continue;
 
                                         // A lock that fits entirely is rebased to this line. A
                                         // larger one is split instead. For example, a lock of 8
                                         // with 5 needed leaves 3 on the old lock, and a new lock
                                         // of 5 goes to this line.
-                                        if (oldMovementInventory.Quantity <= quantityPTK)
+                                        if (oldLockingDetail.Quantity <= quantityToLock)
                                         {
-                                            oldMovementInventory.BaseEntry = docEntry;
-                                            oldMovementInventory.BaseLine = lineNum;
-                                            oldMovementInventory.BaseType = objType;
-                                            prov1.UpdateBO(oldMovementInventory);
-                                            dictLockedQuantityCardCode[mapKey1] -= oldMovementInventory.Quantity;
-                                            quantityPTK -= oldMovementInventory.Quantity;
+                                            oldLockingDetail.BaseEntry = docEntry;
+                                            oldLockingDetail.BaseLine = lineNum;
+                                            oldLockingDetail.BaseType = objType;
+                                            lockingDetailProvider.UpdateBO(oldLockingDetail);
+                                            dictLockedQuantityCardCode[customerLockKey] -= oldLockingDetail.Quantity;
+                                            quantityToLock -= oldLockingDetail.Quantity;
                                         }
                                         else
                                         {
-                                            oldMovementInventory.Quantity = oldMovementInventory.Quantity - quantityPTK;
+                                            oldLockingDetail.Quantity = oldLockingDetail.Quantity - quantityToLock;
 
                                             // The copy keeps item, batch, status and warehouse
                                             // from the old lock; only the base document and
                                             // quantity differ.
-                                            PmxInventoryLockingDetail newMovementInventory = RuntimeHelper.DeepCopy(oldMovementInventory);
-                                            newMovementInventory.BaseEntry = docEntry;
-                                            newMovementInventory.BaseLine = lineNum;
-                                            newMovementInventory.BaseType = objType;
-                                            newMovementInventory.Quantity = quantityPTK;
-                                            prov1.UpdateBO(oldMovementInventory);
-                                            prov1.AddBO(newMovementInventory);
-                                            dictLockedQuantityCardCode[mapKey1] -= quantityPTK;
-                                            quantityPTK = 0;
+                                            PmxInventoryLockingDetail newLockingDetail = RuntimeHelper.DeepCopy(oldLockingDetail);
+                                            newLockingDetail.BaseEntry = docEntry;
+                                            newLockingDetail.BaseLine = lineNum;
+                                            newLockingDetail.BaseType = objType;
+                                            newLockingDetail.Quantity = quantityToLock;
+                                            lockingDetailProvider.UpdateBO(oldLockingDetail);
+                                            lockingDetailProvider.AddBO(newLockingDetail);
+                                            dictLockedQuantityCardCode[customerLockKey] -= quantityToLock;
+                                            quantityToLock = 0;
                                         }
 
-                                        if (quantityPTK <= 0)
+                                        if (quantityToLock <= 0)
                                             break;
                                     }
                                 }
@@ -283,22 +283,22 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
 
                             // Any shortfall left after the customer-level locks is taken from
                             // free, shippable stock.
-                            if (quantityPTK > 0)
+                            if (quantityToLock > 0)
                             {
                                 // The shelf-life data is built once per customer, from all items
                                 // that customer has on the open lines read in the first pass.
-                                if (dictAllCustomersWithTheirBatchesDictCached.ContainsKey(cardCodeKey) == false)
+                                if (dictShelfLifesPerCustomerCached.ContainsKey(cardCodeKey) == false)
                                 {
-                                    dictAllCustomersWithTheirBatchesDictCached.Add(cardCodeKey, prov.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeKey], cardCodeActivity));
+                                    dictShelfLifesPerCustomerCached.Add(cardCodeKey, itemProvider.GetShelfLifesInDictionary(dictOfItemForCustomer[cardCodeKey], cardCodeActivity));
                                 }
-                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate, null, null, true, dictAllCustomersWithTheirBatchesDictCached[cardCodeKey], FreeStockOrderBy.BatchNumber, null, null, null, null);
+                                PmxGetFreeStockBatchNumberBestBeforeDateView batchesResult = fenrobexGeneralProvider.GetFreeStock(statusCodes, pmxWhsCode, itemCodeActivity, cardCodeActivity, docDueDate, null, null, true, dictShelfLifesPerCustomerCached[cardCodeKey], FreeStockOrderBy.BatchNumber, null, null, null, null);
 
                                 try
                                 {
                                     while (!batchesResult.EoF)
                                     {
                                         // Stops reading batches once the line is covered.
-                                        if (quantityPTK <= 0)
+                                        if (quantityToLock <= 0)
                                             break;
 
                                         if (batchesResult.Quantity > 0)
@@ -308,7 +308,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                             try
                                             {
                                                 //Creating lock for specific order ONLY if we have allocated them...
-                                                pmxInvLockDetailsUnfiltered = prov1.GetInventoryLockingDetailsByProductAndBase(batchesResult.ItemCode, batchesResult.ItemTransactionalInfoKey, null, batchesResult.QualityStatusCode, null, PmxInventoryLockingLevel.DOCUMENT_LINE, objType, docEntry, lineNum, pmxWhsCode, true);
+                                                pmxInvLockDetailsUnfiltered = lockingDetailProvider.GetInventoryLockingDetailsByProductAndBase(batchesResult.ItemCode, batchesResult.ItemTransactionalInfoKey, null, batchesResult.QualityStatusCode, null, PmxInventoryLockingLevel.DOCUMENT_LINE, objType, docEntry, lineNum, pmxWhsCode, true);
 
                                                 bool isNew = false;
                                                 if (pmxInvLockDetailsUnfiltered != null && pmxInvLockDetailsUnfiltered.Count > 0)
@@ -317,7 +317,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                                 }
                                                 if (pmxInvLockDetail == null)
                                                 {
-                                                    pmxInvLockDetail = prov1.GetNewBO();
+                                                    pmxInvLockDetail = lockingDetailProvider.GetNewBO();
                                                     isNew = true;
                                                     pmxInvLockDetail.BaseEntry = docEntry;
                                                     pmxInvLockDetail.BaseLine = lineNum;
@@ -336,15 +336,15 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                                 // Locks no more than the batch offers. For example,
                                                 // 6 needed from a batch of 4 locks 4 and leaves 2
                                                 // for the next batch.
-                                                double freeQuantityToLock = Math.Min(quantityPTK, batchesResult.Quantity);
+                                                double freeQuantityToLock = Math.Min(quantityToLock, batchesResult.Quantity);
                                                 pmxInvLockDetail.Quantity += freeQuantityToLock;
 
                                                 if (isNew)
-                                                    prov1.AddBO(pmxInvLockDetail);
+                                                    lockingDetailProvider.AddBO(pmxInvLockDetail);
                                                 else
-                                                    prov1.UpdateBO(pmxInvLockDetail);
+                                                    lockingDetailProvider.UpdateBO(pmxInvLockDetail);
 
-                                                quantityPTK -= freeQuantityToLock;
+                                                quantityToLock -= freeQuantityToLock;
                                             }
                                             finally
                                             {
@@ -392,37 +392,37 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
 
             // Free stock per item and warehouse, taken from the first row seen for that pair and
             // then reduced as documents are accepted.
-            Dictionary<KeyValuePair<string, string>, double> dictPmxWhsCodeAndItemCodeFreeStock_2Concat = new Dictionary<KeyValuePair<string, string>, double>();
+            Dictionary<KeyValuePair<string, string>, double> dictItemCodeAndPmxWhsCodeFreeStock = new Dictionary<KeyValuePair<string, string>, double>();
             Dictionary<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>> proposalsToCreate = new Dictionary<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>>();
             // Customer-level locked quantity per customer and item, reduced as accepted documents
             // use it.
-            Dictionary<string, Dictionary<string, double>> dictCustomerThatAlreadyHaveProdused = new Dictionary<string, Dictionary<string, double>>();
+            Dictionary<string, Dictionary<string, double>> dictCustomerLockedQuantity = new Dictionary<string, Dictionary<string, double>>();
 
             // The TryCan dictionaries hold what the current document would use. They are merged
             // into the main ones only if every line of the document passed, and they are cleared
             // at each document boundary.
             Dictionary<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>> proposalsToBeCreatedTryCan = new Dictionary<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>>();
-            Dictionary<KeyValuePair<string, string>, double> dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat = new Dictionary<KeyValuePair<string, string>, double>();
-            Dictionary<string, Dictionary<string, double>> dictCustomerThatAlreadyHaveProdusedTryCan = new Dictionary<string, Dictionary<string, double>>();
+            Dictionary<KeyValuePair<string, string>, double> dictItemCodeAndPmxWhsCodeFreeStockTryCan = new Dictionary<KeyValuePair<string, string>, double>();
+            Dictionary<string, Dictionary<string, double>> dictCustomerLockedQuantityTryCan = new Dictionary<string, Dictionary<string, double>>();
 
             PmxPickListProposalProvider pickListProposalProvider = new PmxPickListProposalProvider(Connection);
-            PmxItemAllConnectionsProvider prov = new PmxItemAllConnectionsProvider(Connection);
+            PmxItemAllConnectionsProvider itemProvider = new PmxItemAllConnectionsProvider(Connection);
 
-            string GetOpenSeLines = null;
+            string getOpenLines = null;
             if (isForWhsTransfer == false)
             {
-                GetOpenSeLines = SboCommands.GetOpenSalesOrderLines(cardCode, docEntryForCreation, dueDate, Connection.DbTool, null);
+                getOpenLines = SboCommands.GetOpenSalesOrderLines(cardCode, docEntryForCreation, dueDate, Connection.DbTool, null);
             }
             else
             {
-                GetOpenSeLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, docEntryForCreation, dueDate, Connection.DbTool, null);
+                getOpenLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, docEntryForCreation, dueDate, Connection.DbTool, null);
             }
 
-            s_log.InfoFormat("Query for creating proposals: \r\n {0}", GetOpenSeLines);
+            s_log.InfoFormat("Query for creating proposals: \r\n {0}", getOpenLines);
 
             Int32 prevDocEntry = -1;
-            bool alsoFulfillOrders = true;
-            using (ISboRecordset openSOIT = SboRecordsetHelper.RunQuery(s_log, GetOpenSeLines, Connection))
+            bool documentCanBeServed = true;
+            using (ISboRecordset openSOIT = SboRecordsetHelper.RunQuery(s_log, getOpenLines, Connection))
             {
                 while (openSOIT.EoF == false)
                 {
@@ -433,11 +433,11 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                     double lockedQuantityCardCode = openSOIT.GetTypedValue<double>("LockedQuantityCardCode");
                     string pmxWhsCode = openSOIT.GetTypedValue<string>("PmxWhsCode");
 
-                    KeyValuePair<string, string> mapKey1 = new KeyValuePair<string, string>(itemCodeActivity, pmxWhsCode);
-                    PmxItemInfo pmxItemInfo = prov.GetCachedItemInfo(itemCodeActivity);
-                    if (dictPmxWhsCodeAndItemCodeFreeStock_2Concat.ContainsKey(mapKey1) == false)
+                    KeyValuePair<string, string> itemWhsKey = new KeyValuePair<string, string>(itemCodeActivity, pmxWhsCode);
+                    PmxItemInfo pmxItemInfo = itemProvider.GetCachedItemInfo(itemCodeActivity);
+                    if (dictItemCodeAndPmxWhsCodeFreeStock.ContainsKey(itemWhsKey) == false)
                     {
-                        dictPmxWhsCodeAndItemCodeFreeStock_2Concat.Add(mapKey1, freeQuantity);
+                        dictItemCodeAndPmxWhsCodeFreeStock.Add(itemWhsKey, freeQuantity);
                     }
 
                     // Lines with no card code share one placeholder customer.
@@ -446,14 +446,14 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         cardCodeActivity = "NO CUSTOMER";
                     }
 
-                    if (dictCustomerThatAlreadyHaveProdused.ContainsKey(cardCodeActivity) == false)
+                    if (dictCustomerLockedQuantity.ContainsKey(cardCodeActivity) == false)
                     {
-                        dictCustomerThatAlreadyHaveProdused.Add(cardCodeActivity, new Dictionary<string, double>()); //customer which already have prod
+                        dictCustomerLockedQuantity.Add(cardCodeActivity, new Dictionary<string, double>()); //customer-level locks still unused
                     }
 
-                    if (dictCustomerThatAlreadyHaveProdused[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
+                    if (dictCustomerLockedQuantity[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
                     {
-                        dictCustomerThatAlreadyHaveProdused[cardCodeActivity].Add(itemCodeActivity, lockedQuantityCardCode);
+                        dictCustomerLockedQuantity[cardCodeActivity].Add(itemCodeActivity, lockedQuantityCardCode);
                     }
 
                     // The first row starts the first document.
@@ -467,7 +467,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                     // deducted for good. Otherwise nothing is deducted.
                     if (prevDocEntry != docEntry)
                     {
-                        if (alsoFulfillOrders == true)
+                        if (documentCanBeServed == true)
                         {
                             foreach (KeyValuePair<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>> kvpItem in proposalsToBeCreatedTryCan)
                             {
@@ -487,46 +487,46 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                 }
                             }
 
-                            foreach (KeyValuePair<string, string> kvpmapKey1 in dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat.Keys)
+                            foreach (KeyValuePair<string, string> usedItemWhsKey in dictItemCodeAndPmxWhsCodeFreeStockTryCan.Keys)
                             {
-                                dictPmxWhsCodeAndItemCodeFreeStock_2Concat[kvpmapKey1] -= dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat[kvpmapKey1];
+                                dictItemCodeAndPmxWhsCodeFreeStock[usedItemWhsKey] -= dictItemCodeAndPmxWhsCodeFreeStockTryCan[usedItemWhsKey];
                             }
 
-                            foreach (string kvpcardCodeActivity in dictCustomerThatAlreadyHaveProdusedTryCan.Keys)
+                            foreach (string usedCardCode in dictCustomerLockedQuantityTryCan.Keys)
                             {
-                                foreach (string kvpitemCodeActivity in dictCustomerThatAlreadyHaveProdusedTryCan[kvpcardCodeActivity].Keys)
+                                foreach (string usedItemCode in dictCustomerLockedQuantityTryCan[usedCardCode].Keys)
                                 {
-                                    dictCustomerThatAlreadyHaveProdused[kvpcardCodeActivity][kvpitemCodeActivity] -= dictCustomerThatAlreadyHaveProdusedTryCan[kvpcardCodeActivity][kvpitemCodeActivity];
+                                    dictCustomerLockedQuantity[usedCardCode][usedItemCode] -= dictCustomerLockedQuantityTryCan[usedCardCode][usedItemCode];
                                 }
                             }
                         }
 
                         proposalsToBeCreatedTryCan.Clear();
-                        dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat.Clear();
-                        dictCustomerThatAlreadyHaveProdusedTryCan.Clear();
+                        dictItemCodeAndPmxWhsCodeFreeStockTryCan.Clear();
+                        dictCustomerLockedQuantityTryCan.Clear();
                         // Every new document starts out as possible.
-                        alsoFulfillOrders = true;
+                        documentCanBeServed = true;
                         prevDocEntry = docEntry;
                     }
 
-                    if (dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat.ContainsKey(mapKey1) == false)
+                    if (dictItemCodeAndPmxWhsCodeFreeStockTryCan.ContainsKey(itemWhsKey) == false)
                     {
-                        dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat.Add(mapKey1, 0);
+                        dictItemCodeAndPmxWhsCodeFreeStockTryCan.Add(itemWhsKey, 0);
                     }
 
-                    if (dictCustomerThatAlreadyHaveProdusedTryCan.ContainsKey(cardCodeActivity) == false)
+                    if (dictCustomerLockedQuantityTryCan.ContainsKey(cardCodeActivity) == false)
                     {
-                        dictCustomerThatAlreadyHaveProdusedTryCan.Add(cardCodeActivity, new Dictionary<string, double>());
+                        dictCustomerLockedQuantityTryCan.Add(cardCodeActivity, new Dictionary<string, double>());
                     }
 
-                    if (dictCustomerThatAlreadyHaveProdusedTryCan[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
+                    if (dictCustomerLockedQuantityTryCan[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
                     {
-                        dictCustomerThatAlreadyHaveProdusedTryCan[cardCodeActivity].Add(itemCodeActivity, 0);
+                        dictCustomerLockedQuantityTryCan[cardCodeActivity].Add(itemCodeActivity, 0);
                     }
 
                     // After one line fails, the remaining lines of the document are read but not
                     // evaluated, because the whole document is already dropped.
-                    if (alsoFulfillOrders)
+                    if (documentCanBeServed)
                     {
                         string destinationWhsCode = "NODESTINATIONWHS";
                         if (isForWhsTransfer)
@@ -540,7 +540,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
 
                         // Stock this line can count on: the customer-level locks still unused plus
                         // what is already locked on this document line.
-                        double quantityFromCust = dictCustomerThatAlreadyHaveProdused[cardCodeActivity][itemCodeActivity] + lockedDocument;
+                        double quantityFromCust = dictCustomerLockedQuantity[cardCodeActivity][itemCodeActivity] + lockedDocument;
 
                         // Proposals are grouped by source and destination warehouse, for example
                         // "WH1|KLA". Sales orders use "NODESTINATIONWHS" as the destination part.
@@ -550,10 +550,10 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                             proposalsToBeCreatedTryCan.Add(whsMapKeyToUse, new Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>());
                         }
 
-                        var whsDocRef = new Foundation.Data.Sbo.DataObjects.DocumentRef(isForWhsTransfer ? SboObjectType.WAREHOUSE_TRANSFER_REQUEST : SboObjectType.ORDER, docEntry);
-                        if (proposalsToBeCreatedTryCan[whsMapKeyToUse].Contains(whsDocRef) == false)
+                        var docRef = new Foundation.Data.Sbo.DataObjects.DocumentRef(isForWhsTransfer ? SboObjectType.WAREHOUSE_TRANSFER_REQUEST : SboObjectType.ORDER, docEntry);
+                        if (proposalsToBeCreatedTryCan[whsMapKeyToUse].Contains(docRef) == false)
                         {
-                            proposalsToBeCreatedTryCan[whsMapKeyToUse].Add(whsDocRef);
+                            proposalsToBeCreatedTryCan[whsMapKeyToUse].Add(docRef);
                         }
 
                         //if it's inventory item, then try produce for this customer
@@ -569,33 +569,33 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                     if (quantity > quantityFromCust)
                                     {
                                         //DO NOT even check if this order can be fullfilled. Cuz we produce only from a specific order (no FIFO)
-                                        alsoFulfillOrders = false;
+                                        documentCanBeServed = false;
                                     }
                                     else
                                     {
                                         // Uses up customer locks only for the part not already
                                         // locked on the document, and never more than the customer
                                         // has.
-                                        dictCustomerThatAlreadyHaveProdusedTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
+                                        dictCustomerLockedQuantityTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
                                     }
                                 }
                                 else
                                 {
-                                    dictCustomerThatAlreadyHaveProdusedTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
+                                    dictCustomerLockedQuantityTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
                                 }
                             }
                             else
                             {
                                 //only can produced when space is available
-                                if (quantity > quantityFromCust + (dictPmxWhsCodeAndItemCodeFreeStock_2Concat[mapKey1] - dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat[mapKey1]))
+                                if (quantity > quantityFromCust + (dictItemCodeAndPmxWhsCodeFreeStock[itemWhsKey] - dictItemCodeAndPmxWhsCodeFreeStockTryCan[itemWhsKey]))
                                 {
-                                    alsoFulfillOrders = false;
+                                    documentCanBeServed = false;
                                 }
                                 else
                                 {
                                     //seems we can, because free stock will be enough for this order, so produce it and calculate the free stock
-                                    dictPmxWhsCodeAndItemCodeFreeStockTryCan_2Concat[mapKey1] += Math.Max(0, quantity - quantityFromCust);
-                                    dictCustomerThatAlreadyHaveProdusedTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
+                                    dictItemCodeAndPmxWhsCodeFreeStockTryCan[itemWhsKey] += Math.Max(0, quantity - quantityFromCust);
+                                    dictCustomerLockedQuantityTryCan[cardCodeActivity][itemCodeActivity] += Math.Min(quantity - lockedDocument, lockedQuantityCardCode);
                                 }
                             }
                         }
@@ -608,7 +608,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
             // were read.
             if (prevDocEntry != -1) //if we had some records
             {
-                if (alsoFulfillOrders == true)
+                if (documentCanBeServed == true)
                 {
                     foreach (KeyValuePair<string, Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>> kvpItem in proposalsToBeCreatedTryCan)
                     {
@@ -637,8 +637,8 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                 while (kvpItem.Value.Count > 0)
                 {
                     // Splits the group key back into source warehouse and destination warehouse.
-                    string mapKeyToUse = kvpItem.Key.Split('|')[0];
-                    string mapKeyToUseDestinationWhs = kvpItem.Key.Split('|')[1];
+                    string pmxWhsCodeToUse = kvpItem.Key.Split('|')[0];
+                    string destinationWhsCodeToUse = kvpItem.Key.Split('|')[1];
                     Collection<Foundation.Data.Sbo.DataObjects.DocumentRef> docEntries = new Collection<Foundation.Data.Sbo.DataObjects.DocumentRef>();
                     if (kvpItem.Value.Count > 0)
                     {
@@ -657,11 +657,11 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                             Collection<int> createdDraftIds = null;
                             if (isForWhsTransfer == false)
                             {
-                                createdDraftIds = pickListProposalProvider.GeneratePickListProposalsForSalesOrders(docEntries, mapKeyToUse);
+                                createdDraftIds = pickListProposalProvider.GeneratePickListProposalsForSalesOrders(docEntries, pmxWhsCodeToUse);
                             }
                             else
                             {
-                                createdDraftIds = pickListProposalProvider.GeneratePickListProposalsForWarehouseTransferRequests(docEntries, mapKeyToUse);
+                                createdDraftIds = pickListProposalProvider.GeneratePickListProposalsForWarehouseTransferRequests(docEntries, pmxWhsCodeToUse);
                             }
 
                             if (createdDraftIds.Count > 0)
@@ -670,7 +670,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                                 // cover their document completely are deleted, since partial
                                 // delivery is not allowed. Other transfer proposals are kept even
                                 // if partial.
-                                if (isForWhsTransfer == false || mapKeyToUseDestinationWhs == Definitions.KLA_WHS)
+                                if (isForWhsTransfer == false || destinationWhsCodeToUse == Definitions.KLA_WHS)
                                 {
                                     string getAllDocsPartiallyProposals = null;
                                     if (isForWhsTransfer == false)
@@ -776,8 +776,8 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
         {
             PmxGeneralFenrobexProvider fenrobexGeneralProvider = new PmxGeneralFenrobexProvider(Connection);
 
-            Dictionary<string, Dictionary<string, double>> dictCustomerStillWithLocksToBeAlocated = new Dictionary<string, Dictionary<string, double>>();  //customer-level locks still open per customer and item, as the lines report them
-            Dictionary<string, Dictionary<string, double>> dictOfCustomerWithLocked = new Dictionary<string, Dictionary<string, double>>(); //locks for only what we currently work on the tableSize
+            Dictionary<string, Dictionary<string, double>> dictCustomerStillWithLocksToBeAllocated = new Dictionary<string, Dictionary<string, double>>();  //customer-level locks still open per customer and item, as the lines report them
+            Dictionary<string, Dictionary<string, double>> dictOfCustomerWithLocked = new Dictionary<string, Dictionary<string, double>>(); //locks this run adds per customer and item
 
             string getOpenWhsLines = SboCommands.GetOpenWhsTransferOrderLines(cardCode, null, dueDate, Connection.DbTool, null);
             using (ISboRecordset openWhsIT = SboRecordsetHelper.RunQuery(s_log, getOpenWhsLines, Connection))
@@ -795,20 +795,20 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                         if (dictOfCustomerWithLocked.ContainsKey(cardCodeActivity) == false)
                         {
                             dictOfCustomerWithLocked.Add(cardCodeActivity, new Dictionary<string, double>());
-                            dictCustomerStillWithLocksToBeAlocated.Add(cardCodeActivity, new Dictionary<string, double>());
+                            dictCustomerStillWithLocksToBeAllocated.Add(cardCodeActivity, new Dictionary<string, double>());
                         }
 
                         if (dictOfCustomerWithLocked[cardCodeActivity].ContainsKey(itemCodeActivity) == false)
                         {
                             dictOfCustomerWithLocked[cardCodeActivity].Add(itemCodeActivity, 0);
-                            dictCustomerStillWithLocksToBeAlocated[cardCodeActivity].Add(itemCodeActivity, lockedQuantityCardCode);
+                            dictCustomerStillWithLocksToBeAllocated[cardCodeActivity].Add(itemCodeActivity, lockedQuantityCardCode);
                         }
 
                         foreach (string customerCode in dictOfCustomerWithLocked.Keys)
                         {
                             foreach (string itemCode in dictOfCustomerWithLocked[customerCode].Keys)
                             {
-                                dictCustomerStillWithLocksToBeAlocated[customerCode][itemCode] -= dictOfCustomerWithLocked[customerCode][itemCode];
+                                dictCustomerStillWithLocksToBeAllocated[customerCode][itemCode] -= dictOfCustomerWithLocked[customerCode][itemCode];
                             }
                         }
                     }
@@ -816,7 +816,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Generators.PickListRobot
                     double quantity = openWhsIT.GetTypedValue<double>("OpenQuantityForProposal");
                     double lockedDocument = openWhsIT.GetTypedValue<double>("LockedQuantityDocument");
                     bool isTruckOrder = openWhsIT.GetTypedValue<string>("IsTruckOrder") == "Y";
-                    double nowIsWithLocksAfterProcessing = (string.IsNullOrEmpty(cardCodeActivity) == false ? dictCustomerStillWithLocksToBeAlocated[cardCodeActivity][itemCodeActivity] : 0) + lockedDocument;
+                    double nowIsWithLocksAfterProcessing = (string.IsNullOrEmpty(cardCodeActivity) == false ? dictCustomerStillWithLocksToBeAllocated[cardCodeActivity][itemCodeActivity] : 0) + lockedDocument;
 
                     //Logic do not produce if not-truck or ERROR
                     if (isTruckOrder && quantity > nowIsWithLocksAfterProcessing)
