@@ -61,7 +61,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                 {
                     query = SboCommands.GetQueryGetAllSalesDocLinesForSalesDocEntries(new Collection<DocumentRef>()
                                                                                       {
-                                                                                          new DocumentRef((SboObjectType) Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions.SboObjectType.SalesOrder,
+                                                                                          new DocumentRef(SboObjectType.SalesOrder,
                                                                                                           docEntry)
                                                                                       },
                                                                                       BaseDocumentOrderBy.ItemCodeCardCodeLinesBaseDocEntryCardCodeWarehouseCode,
@@ -77,12 +77,11 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                                                                                                null,Connection.DbTool);
                 }
 
-                List<string> itenCodes = new List<string>();
+                List<string> itemCodes = new List<string>();
                 PmxItemAllConnectionsProvider itemProvider = new PmxItemAllConnectionsProvider(Connection);
                 PmxQualityStatusProvider qualityStatusProvider= new PmxQualityStatusProvider(Connection);
                 PmxOseWarehouseProvider whsCodeProvider= new PmxOseWarehouseProvider(Connection);
                 PmxInventoryLockingDetailProvider lockingDetailProvider= new PmxInventoryLockingDetailProvider(Connection);
-                PmxAdvanceInventoryLockingProvider advanceInventoryLockingProvider=new PmxAdvanceInventoryLockingProvider(Connection);
                 using (PmxSalesOrderLinesWithNotLockedQuantityView openOrderLinesView = SboRecordsetHelper.RunQuery<PmxSalesOrderLinesWithNotLockedQuantityView>(s_log,
                                                                                                                                          query, 
                                                                                                                                          Connection))
@@ -94,9 +93,9 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                         //create item list;
                         while (!openOrderLinesView.EoF)
                         {
-                            if (!itenCodes.Contains(openOrderLinesView.ItemCode))
+                            if (!itemCodes.Contains(openOrderLinesView.ItemCode))
                             {
-                                itenCodes.Add(openOrderLinesView.ItemCode);
+                                itemCodes.Add(openOrderLinesView.ItemCode);
                             }   
                             openOrderLinesView.MoveNext();
                         }
@@ -105,7 +104,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                         // again.
                         openOrderLinesView.MoveFirst();
                         //caching info for shelflifes
-                       itemProvider.GetCachedItemInfoInDictionary(itenCodes);
+                       itemProvider.GetCachedItemInfoInDictionary(itemCodes);
                         
                         //allocate order
                        ReadOnlyCollection<string> qualityStatusesThatCanBeShipped = qualityStatusProvider.GetQualityStatusesCanBeShippedAsCollection();
@@ -115,7 +114,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                         {
                             // Shelf lives are looked up per line because they depend on the line's
                             // customer.
-                            PmxDictionary<string, int?> shelfLifes = itemProvider.GetShelfLifesInDictionary(itenCodes, openOrderLinesView.CardCode,null);
+                            PmxDictionary<string, int?> shelfLifes = itemProvider.GetShelfLifesInDictionary(itemCodes, openOrderLinesView.CardCode,null);
                             // Converts the open quantity into inventory units. Example: 3 open at
                             // 12 per unit of measure gives 36 to reserve.
                             double quantityToAllocate = openOrderLinesView.NotLockedQuantity*openOrderLinesView.QuantityPerUom;
@@ -213,7 +212,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex.Providers
                                                         ild=lockingDetailProvider.GetNewBO();
                                                         isNew = true;
                                                         ild.BaseEntry = docEntry;
-                                                        ild.BaseLine = (int) openOrderLinesView.LineNum;
+                                                        ild.BaseLine = openOrderLinesView.LineNum;
                                                         ild.BaseType = openOrderLinesView.ObjectType;
                                                         ild.InventoryLockingLevel = PmxInventoryLockingLevel.Base;
                                                         ild.InventoryLockStatusCode = "RESERVED";

@@ -200,17 +200,6 @@ namespace Fensanix.Sbo.Logex.Data.Providers
         }
     }
 
-    /// <summary>
-    /// Advance inventory locking; nothing of it is called but its creation.
-    /// </summary>
-    public class PmxAdvanceInventoryLockingProvider : SboProvider
-    {
-        public PmxAdvanceInventoryLockingProvider(PmxDbConnection conn)
-        {
-            Connection = conn;
-        }
-    }
-
     public class PmxInventoryProvider : SboProvider
     {
         public PmxInventoryProvider(PmxDbConnection conn)
