@@ -209,7 +209,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex
             List<int> orderDocEntries = new List<int>();
             List<int> invoiceDocEntries = new List<int>();
             StringBuilder orderDocEntriesBuilder = new StringBuilder();
-            StringBuilder invoicetDocEntriesBuilder = new StringBuilder();
+            StringBuilder invoiceDocEntriesBuilder = new StringBuilder();
             bool hasOrder = false;
             bool hasInv = false;
 
@@ -250,11 +250,11 @@ namespace Fensanix.Sbo.Logex.Fenrobex
             {
                 if (i == 0)
                 {
-                    invoicetDocEntriesBuilder.AppendFormat("{0}", SqlCommandHelper.FormatAndEscapeColumnValue(invoiceDocEntries[i], cultureInfo));
+                    invoiceDocEntriesBuilder.AppendFormat("{0}", SqlCommandHelper.FormatAndEscapeColumnValue(invoiceDocEntries[i], cultureInfo));
                 }
                 else
                 {
-                    invoicetDocEntriesBuilder.AppendFormat(", {0}", SqlCommandHelper.FormatAndEscapeColumnValue(invoiceDocEntries[i], cultureInfo));
+                    invoiceDocEntriesBuilder.AppendFormat(", {0}", SqlCommandHelper.FormatAndEscapeColumnValue(invoiceDocEntries[i], cultureInfo));
                 }
             }
             var queryBuilder = dbTool.GetQueryBuilder();
@@ -369,7 +369,7 @@ namespace Fensanix.Sbo.Logex.Fenrobex
                     SqlCommandHelper.EscapeTableColumnName("T1", "DocEntry"), SqlCommandHelper.EscapeTableColumnName("INV1", "DocEntry"),
                     SqlCommandHelper.EscapeTableColumnName("T1", "ObjType"), SqlCommandHelper.EscapeTableColumnName("INV1", "ObjType"),
                     SqlCommandHelper.EscapeTableColumnName("T1", "LineNum"), SqlCommandHelper.EscapeTableColumnName("INV1", "LineNum"));
-                queryBuilder.AppendFormat("\r\n WHERE {0}  IN  ( {1} )", SqlCommandHelper.EscapeTableColumnName("INV1", "DocEntry"), invoicetDocEntriesBuilder);
+                queryBuilder.AppendFormat("\r\n WHERE {0}  IN  ( {1} )", SqlCommandHelper.EscapeTableColumnName("INV1", "DocEntry"), invoiceDocEntriesBuilder);
                 queryBuilder.AppendFormat("\r\n  AND {0} = {1}", SqlCommandHelper.EscapeTableColumnName("INV1", "ObjType"), SqlCommandHelper.FormatAndEscapeColumnValue("13", cultureInfo));
                 // For invoices, the lock test also accepts a zero or null lock sum explicitly. It
                 // is combined with the open-plus-delivered mismatch by AND, and the whole group is
