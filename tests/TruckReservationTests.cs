@@ -10,7 +10,7 @@ using Xunit;
 namespace Fenrobex.Tests
 {
     /// <summary>
-    /// Stock reservations for truck orders (job 3) and free stock (job 6) on an installed stand-in
+    /// Stock reservations for truck orders and free stock on an installed stand-in
     /// database with item A in warehouse PW1 (SBO W1): batch 1 (3, best before 2027-01-10),
     /// batch 2 (20, 2027-02-01), batch 3 (50, expired) and batch 4 (50, of a status that can't be
     /// shipped).
